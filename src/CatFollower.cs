@@ -78,6 +78,7 @@ namespace CatCompanion
         bool grounded;
         Transform platform;
         Vector3 platformLocal;
+        Vector3 platformPoint;   // where the stored local point was, in world space
         Vector3 platformVelocity;
         float stuckTime;
         float hopCooldown;
@@ -833,11 +834,12 @@ namespace CatCompanion
             // Velocity is how far the platform carried the stored local point since the last tick.
             // On the first tick on a new platform it is zero.
             platformVelocity = t != null && t == platform
-                ? (platform.TransformPoint(platformLocal) - body.position) / dt
+                ? (platform.TransformPoint(platformLocal) - platformPoint) / dt
                 : Vector3.zero;
             platformVelocity = Vector3.ClampMagnitude(platformVelocity, 15f);
             platform = t;
-            if (platform != null) platformLocal = platform.InverseTransformPoint(body.position);
+            platformPoint = body.position;
+            if (platform != null) platformLocal = platform.InverseTransformPoint(platformPoint);
         }
 
         /// <summary>Checks the walk direction and fans out from the owner's line when blocked.</summary>

@@ -48,6 +48,8 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
+        public static Vector3 MoveTowards(Vector3 a, Vector3 b, float maxDelta) =>
+            (b - a).magnitude <= maxDelta ? b : a + (b - a).normalized * maxDelta;
         public static Vector3 ClampMagnitude(Vector3 v, float max) =>
             v.sqrMagnitude > max * max ? v.normalized * max : v;
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
