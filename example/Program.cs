@@ -23,7 +23,7 @@ for (int frame = 1; frame <= 60 * 8; frame++)
     // The owner walks 2 m/s along +z for five seconds, then stands still.
     if (frame <= 60 * 5) player.transform.position += new Vector3(0f, 0f, 2f * Frame);
     Engine.RunFrame(Frame);
-    if (frame % 30 == 0)
+    if (frame % 30 == 1)
     {
         var cat = GameObject.FindObjectOfType<CatFollower>();
         Vector3 owner = player.transform.position, at = cat.transform.position;

@@ -139,8 +139,9 @@ namespace UnityEngine
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
+        // Nearly equal rotations give 0, as in Unity.
         public static float Angle(Quaternion a, Quaternion b) =>
-            MathF.Acos(Mathf.Min(MathF.Abs(Dot(a, b)), 1f)) * 2f * Mathf.Rad2Deg;
+            MathF.Abs(Dot(a, b)) > 1f - 1e-6f ? 0f : MathF.Acos(MathF.Abs(Dot(a, b))) * 2f * Mathf.Rad2Deg;
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {

@@ -48,7 +48,31 @@ public class NetTests
         Assert.InRange(Scene.Cat.transform.position.x, 1.1f, 1.9f);
         Engine.Run(0.5f);
         Scene.Near(new Vector3(2f, 0f, -2f), Scene.Cat.transform.position);
+        // A far one is snapped to.
+        Deliver(State, 2, new Vector3(2f, 0f, -6f), 90f, 0f, 0f, false);
+        Assert.Equal(new Vector3(2f, 0f, -6f), Scene.Cat.transform.position);
         Assert.DoesNotContain(PhotonNetwork.Sent, e => e.code == State);
+        // After a second of silence the copy walks to its owner on its own.
+        Engine.Run(0.9f);
+        Scene.Near(new Vector3(2f, 0f, -6f), Scene.Cat.transform.position);
+        Engine.Run(4f);
+        Assert.InRange(Scene.Cat.transform.position.magnitude, 1.3f, 2f);
+    }
+
+    [Fact]
+    public void ALocalGrabAndReleaseAreBroadcast()
+    {
+        Scene.Start(actor: 1);
+        Engine.Run(0.5f);
+        Scene.Look(Scene.CatCenter);
+        Scene.Input.SetKey(InputKey.Grab, true);
+        Engine.RunFrame();
+        Assert.Equal(1, HeldBy);
+        Assert.Contains(PhotonNetwork.Sent, e => e.code == Grab);
+        Scene.Input.SetKey(InputKey.Grab, false);
+        Engine.RunFrame();
+        var release = (object[])PhotonNetwork.Sent.Last(e => e.code == Release).content;
+        Assert.Equal(Scene.Cat.transform.position, (Vector3)release[0]);
     }
 
     [Fact]
