@@ -32,7 +32,7 @@ namespace Photon.Realtime
         public Player(int actorNumber) { ActorNumber = actorNumber; }
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions
     {

@@ -103,8 +103,6 @@ namespace UnityEngine
             else Ignored.Remove((a, b));
         }
 
-        public static bool GetIgnoreCollision(Collider a, Collider b) => Ignored.Contains((a, b)) || Ignored.Contains((b, a));
-
         /// <summary>The scene's box colliders on the mask's layers, as world boxes from their transforms.</summary>
         static IEnumerable<Box> Boxes(int mask) =>
             Component.Live.OfType<BoxCollider>().Where(c => (mask & (1 << c.gameObject.layer)) != 0).Select(c =>
@@ -143,22 +141,12 @@ namespace UnityEngine
         static float? SphereSweep(Box box, Vector3 origin, Vector3 dir, float radius, float maxDistance)
         {
             if ((box.Closest(origin) - origin).sqrMagnitude <= radius * radius) return 0f;
-            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-            for (int i = 0; i < 3; i++)
-            {
-                // The slabs grow by the radius: a rounded box's corners are taken as square.
-                float o = Vector3.Dot(origin - box.Center, box.Axes[i]), d = Vector3.Dot(dir, box.Axes[i]);
-                float h = box.Half[i] + radius;
-                if (Mathf.Abs(d) < 1e-8f)
-                {
-                    if (Mathf.Abs(o) > h) return null;
-                    continue;
-                }
-                float t1 = (-h - o) / d, t2 = (h - o) / d;
-                enter = Mathf.Max(enter, Mathf.Min(t1, t2));
-                exit = Mathf.Min(exit, Mathf.Max(t1, t2));
-            }
-            return enter <= exit && enter >= 0f && enter <= maxDistance ? enter : (float?)null;
+            // In the box's own frame it is a ray against the box grown by the radius: a rounded
+            // box's corners are taken as square.
+            Vector3 Local(Vector3 v) => new Vector3(Vector3.Dot(v, box.Axes[0]), Vector3.Dot(v, box.Axes[1]), Vector3.Dot(v, box.Axes[2]));
+            var grown = new Bounds(Vector3.zero, 2f * (new Vector3(box.Half[0], box.Half[1], box.Half[2]) + Vector3.one * radius));
+            return grown.IntersectRay(new Ray(Local(origin - box.Center), Local(dir)), out float enter) &&
+                enter >= 0f && enter <= maxDistance ? enter : (float?)null;
         }
 
         /// <summary>Separating-axis sweep of box a along dir (unit) against box b.</summary>

@@ -39,6 +39,7 @@ public class NetTests
     {
         RemoteCopy();
         Deliver(State, 3, new Vector3(5f, 0f, 5f), 0f, 0f, 0f, false);
+        // Behind the master client's avatar, not the local player's; a non-authority snapshot is ignored.
         Assert.Equal(new Vector3(0f, 0f, -1.5f), Scene.Cat.transform.position);
         Deliver(State, 2, new Vector3(1f, 0f, -2f), 90f, 0f, 0f, false);
         Assert.Equal(new Vector3(1f, 0f, -2f), Scene.Cat.transform.position);

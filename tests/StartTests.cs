@@ -24,14 +24,4 @@ public class StartTests
         Assert.True(Scene.Cat != null && Scene.Cat != first);
         Assert.Equal(new Vector3(3.5f, 0f, 5f), Scene.Cat.transform.position);
     }
-
-    [Fact]
-    public void InARoomTheMasterClientsAvatarOwnsTheCat()
-    {
-        Scene.Start(actor: 1);
-        Photon.Pun.PhotonNetwork.MasterClient = new Photon.Realtime.Player(2);
-        Scene.Avatar(2).transform.position = new Vector3(10f, 0f, 0f);
-        Engine.RunFrame();
-        Assert.Equal(new Vector3(10f, 0f, -1.5f), Scene.Cat.transform.position);
-    }
 }
