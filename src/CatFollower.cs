@@ -557,8 +557,8 @@ namespace CatCompanion
 
         internal void ReceiveGrab(int senderActor)
         {
-            // While we hold it, a grab from a higher actor number is ignored.
-            if (state == CatState.Held && heldBy == MyActor && senderActor > MyActor) return;
+            // While it is held, a grab from a higher actor number than the holder's is ignored.
+            if (state == CatState.Held && heldBy != 0 && senderActor > heldBy) return;
             // With the check above, the lower actor number wins a grab race. Both clients keep or
             // adopt the same holder.
             heldBy = senderActor;

@@ -17,13 +17,24 @@ public class FollowTests
         Engine.Run(settle);
     }
 
-    [Fact]
-    public void TheCatTrailsItsWalkingOwnerOnTheFloorAndHoldsItsDistance()
+    [Theory]
+    [InlineData(0f)]
+    [InlineData(0.2f)]   // across a cart at rest: a floor with a rigidbody
+    public void TheCatTrailsItsWalkingOwnerOnTheFloorAndHoldsItsDistance(float cart)
     {
         Scene.Start();
+        if (cart > 0f)
+        {
+            Scene.Block(new Vector3(0f, cart / 2f, 0f), new Vector3(4f, cart, 20f))
+                .gameObject.AddComponent<Rigidbody>().isKinematic = true;
+            Scene.Player.transform.position = new Vector3(0f, cart, 0f);
+        }
         Engine.RunFrame();
-        Walk(new Vector3(0f, 0f, 8f));
-        Assert.InRange(Cat.y, -0.02f, 0.02f);
+        Walk(new Vector3(0f, cart, 8f), 0f);
+        // It keeps up at walking speed; a cart under it must not hold it back.
+        Assert.InRange(Vector3.Distance(Cat, Owner), 2.3f, 2.8f);
+        Engine.Run(3f);
+        Assert.InRange(Cat.y, cart - 0.02f, cart + 0.02f);
         Assert.InRange(Cat.z, 6.2f, 6.6f);
         Assert.InRange(Mathf.Abs(Cat.x), 0f, 0.05f);
     }

@@ -80,16 +80,15 @@ public class NetTests
     public void TheLowerActorWinsAGrabRace()
     {
         RemoteCopy();
-        Deliver(Grab, 3);
-        Assert.Equal(3, HeldBy);
-        Deliver(Grab, 5);
-        Assert.Equal(5, HeldBy);
         // While this machine holds it, only a lower actor takes it.
         PhotonNetwork.LocalPlayer = new Player(4);
         Deliver(Grab, 4);
         Deliver(Grab, 5);
         Assert.Equal(4, HeldBy);
         Deliver(Grab, 3);
+        Assert.Equal(3, HeldBy);
+        // A client that holds nothing keeps the lower actor too, whichever grab comes last.
+        Deliver(Grab, 5);
         Assert.Equal(3, HeldBy);
     }
 
