@@ -75,17 +75,17 @@ namespace CatCompanion
             var ctx = new Context { Elements = elements, Groups = groups, Material = material, TexW = texW, TexH = texH, Rig = new BoneRig() };
 
             var root = new GameObject((string)model["name"] ?? "bbmodel");
-            var model2 = new GameObject("Model").transform;
-            model2.SetParent(root.transform, false);
+            var modelNode = new GameObject("Model").transform;
+            modelNode.SetParent(root.transform, false);
             // Model units are pixels, so scale down and then drop the lowest point onto the ground
-            model2.localScale = Vector3.one * UnitSize;
+            modelNode.localScale = Vector3.one * UnitSize;
             // For example, minY = -2 pixels lifts the model by 0.04 units so its lowest point sits
             // at y = 0.
-            model2.localPosition = new Vector3(0f, -minY * UnitSize, 0f);
+            modelNode.localPosition = new Vector3(0f, -minY * UnitSize, 0f);
 
             // Outliner entries hold absolute origins, so the root starts from a zero parent
             // origin.
-            BuildChildren(ctx, (JArray)model["outliner"], model2, Vector3.zero);
+            BuildChildren(ctx, (JArray)model["outliner"], modelNode, Vector3.zero);
 
             rig = ctx.Rig;
             rig.Finish();
@@ -245,11 +245,11 @@ namespace CatCompanion
         private static Quaternion ToUnityRotation(Vector3 euler)
         {
             if (euler == Vector3.zero) return Quaternion.identity;
-            Matrix4x4 blender = Rot(2, euler.z) * Rot(1, euler.y) * Rot(0, euler.x);
+            Matrix4x4 blockbench = Rot(2, euler.z) * Rot(1, euler.y) * Rot(0, euler.x);
             Matrix4x4 mirror = Matrix4x4.Scale(new Vector3(1f, 1f, -1f));
             // Conjugating by the Z mirror moves the rotation into the other handedness while
             // keeping it a proper rotation.
-            Matrix4x4 unity = mirror * blender * mirror;
+            Matrix4x4 unity = mirror * blockbench * mirror;
             // The quaternion is rebuilt from the rotated forward (column 2) and up (column 1)
             // axes.
             return Quaternion.LookRotation(unity.GetColumn(2), unity.GetColumn(1));
