@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Photon.Pun;
@@ -335,12 +334,12 @@ namespace CatCompanion
         void TeleportBehindOwner()
         {
             Vector3 p = owner.transform.position;
-            Vector3 place = -FlatForward(owner.transform) * Plugin.FollowDistance.Value;
-            Vector3 origin = p + place;
+            Vector3 offset = -FlatForward(owner.transform) * Plugin.FollowDistance.Value;
+            Vector3 origin = p + offset;
 
             // A wall behind the owner would lodge the cat inside it, so fall back to the
             // owner's own spot instead.
-            if (RaycastEnv(p + Vector3.up * 0.5f, place.normalized, place.magnitude, out _))
+            if (RaycastEnv(p + Vector3.up * 0.5f, offset.normalized, offset.magnitude, out _))
                 origin = p;
 
             // Ground is searched from 1 m above the higher of the spot and the owner, down 4 m. If
@@ -389,8 +388,7 @@ namespace CatCompanion
                 if (animHasSpeed) animator.SetFloat("Speed", animSpeed);
                 if (animHasMoving) animator.SetBool("Moving", animSpeed > 0.1f);
             }
-            else
-            if (rig != null)
+            else if (rig != null)
             {
                 rig.Animate(new CatAnimState
                 {
@@ -604,16 +602,16 @@ namespace CatCompanion
         void UpdateBeam()
         {
             var holder = state == CatState.Held ? FindHolder() : null;
-            var grabbing = holder?.physGrabber?.physGrabBeamComponent;
-            if (grabbing == null || grabbing.PhysGrabPointOrigin == null || grabbing.lineRenderer == null)
+            var holderBeam = holder?.physGrabber?.physGrabBeamComponent;
+            if (holderBeam == null || holderBeam.PhysGrabPointOrigin == null || holderBeam.lineRenderer == null)
             {
                 if (beam != null) beam.enabled = false;
                 return;
             }
-            if (beam == null) CreateBeam(grabbing.lineRenderer);
+            if (beam == null) CreateBeam(holderBeam.lineRenderer);
             beam.enabled = true;
 
-            Vector3 source = grabbing.PhysGrabPointOrigin.position;
+            Vector3 source = holderBeam.PhysGrabPointOrigin.position;
             Vector3 target = GrabPoint;
             // For the local holder the curve bends toward the hold point while the cat lags
             // behind. Elsewhere the midpoint control gives a straight line.
@@ -740,7 +738,7 @@ namespace CatCompanion
                 localPlayerColliders = list.ToArray();
                 // The flag starts opposite to the wanted value so the first pass applies
                 // IgnoreCollision to every collider.
-                ignoringLocalPlayer = !ignore; // so the first pass always applies
+                ignoringLocalPlayer = !ignore;
             }
             if (localPlayerColliders == null || ignore == ignoringLocalPlayer) return;
             foreach (var c in localPlayerColliders)
@@ -902,12 +900,12 @@ namespace CatCompanion
             // 0.42 s up and 0.23 s down, about 0.64 s. The 0.05 floor keeps the square root real.
             float flight = rise / gravity + Mathf.Sqrt(2f * Mathf.Max(0.05f,
                 risingTo + GroundSnap - landingDrop) / gravity);
-            // This local speed hides the field. Horizontal speed covers the flat distance plus
-            // GroundSnap over the flight time, and is at least 1.2 m/s.
-            float speed = Mathf.Max(1.2f, (Vector3.Distance(Flat(start), Flat(landing.point)) + GroundSnap) / flight);
+            // Horizontal speed covers the flat distance plus GroundSnap over the flight time, and
+            // is at least 1.2 m/s.
+            float hopSpeed = Mathf.Max(1.2f, (Vector3.Distance(Flat(start), Flat(landing.point)) + GroundSnap) / flight);
 
             body.useGravity = true;
-            body.linearVelocity = dir * speed + Vector3.up * rise +
+            body.linearVelocity = dir * hopSpeed + Vector3.up * rise +
                 new Vector3(platformVelocity.x, 0f, platformVelocity.z);
             StartAirborne();
             hopCooldown = 0.6f;
