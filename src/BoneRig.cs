@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -68,10 +67,10 @@ namespace CatCompanion
 
             // Priority runs held, then air, then sit, then run: each weight is scaled down by the
             // ones above it. Smooth expects values in 0..1.
-            float act = Smooth(s.Held);
-            float air = Smooth(s.Air) * (1f - act);
-            float sit = Smooth(s.Sit) * (1f - act) * (1f - air);
-            float run = s.Move * (1f - sit) * (1f - act) * (1f - air);
+            float held = Smooth(s.Held);
+            float air = Smooth(s.Air) * (1f - held);
+            float sit = Smooth(s.Sit) * (1f - held) * (1f - air);
+            float run = s.Move * (1f - sit) * (1f - held) * (1f - air);
             // Idle depends only on Move, so its motions stack on top of sit, held and air.
             float idle = 1f - s.Move;
             float t = s.Time;
@@ -88,14 +87,14 @@ namespace CatCompanion
                 tail[i].Rot += new Vector3(i == 0 ? -28f : -8f, 0f, 0f) * air;
 
             // Carrying: legs tucked and gently dangling
-            float dangle = Mathf.Sin(t * 3f) * 8f * act;
-            Rot("leg_front_left", -18f * act + dangle, 0f, 0f);
-            Rot("leg_front_right", -18f * act - dangle, 0f, 0f);
-            Rot("leg_back_left", 22f * act - dangle, 0f, 0f);
-            Rot("leg_back_right", 22f * act + dangle, 0f, 0f);
-            Rot("neck", -12f * act, 0f, 0f);
+            float dangle = Mathf.Sin(t * 3f) * 8f * held;
+            Rot("leg_front_left", -18f * held + dangle, 0f, 0f);
+            Rot("leg_front_right", -18f * held - dangle, 0f, 0f);
+            Rot("leg_back_left", 22f * held - dangle, 0f, 0f);
+            Rot("leg_back_right", 22f * held + dangle, 0f, 0f);
+            Rot("neck", -12f * held, 0f, 0f);
             for (int i = 0; i < tail.Length; i++)
-                tail[i].Rot += new Vector3(i == 0 ? -110f : -9f, Mathf.Sin(t * 2f - i * 0.4f) * 6f, 0f) * act;
+                tail[i].Rot += new Vector3(i == 0 ? -110f : -9f, Mathf.Sin(t * 2f - i * 0.4f) * 6f, 0f) * held;
 
             // Sit: the body pitches about a pivot near the hips and drops, the front legs reach
             // forward and the back legs fold. Each tail segment gets its own sit offset.
@@ -104,7 +103,7 @@ namespace CatCompanion
             Move("body", 0f, -SitDrop * sit, 0f);
             // Shifting by SitPivot - R*SitPivot makes the pitch act about SitPivot instead of the
             // body origin.
-            if (bones.TryGetValue("body", out Bone chest)) chest.Pos += SitPivot - body * SitPivot;
+            if (bones.TryGetValue("body", out Bone bodyBone)) bodyBone.Pos += SitPivot - body * SitPivot;
             Rot("leg_front_left", 26f * sit, 0f, 0f);
             Rot("leg_front_right", 26f * sit, 0f, 0f);
             Rot("leg_back_left", -52f * sit, 0f, -8f * sit);
@@ -142,7 +141,7 @@ namespace CatCompanion
             Rot("head", gazeY * 0.6f, gazeX * 0.6f, Mathf.Sin(t * 0.29f) * 5f * idle);
 
             // Tail sway is kept at 40% while fully sitting and removed while held or airborne.
-            float tailIdle = idle * (1f - 0.6f * sit) * (1f - act) * (1f - air);
+            float tailIdle = idle * (1f - 0.6f * sit) * (1f - held) * (1f - air);
             for (int i = 0; i < tail.Length; i++)
             {
                 tail[i].Rot.y += Mathf.Sin(t * 1.7f - i * 0.5f) * (4f + i * 1.5f) * tailIdle;
