@@ -550,7 +550,7 @@ namespace CatCompanion
             toPlayer.y = 0f;
             if (toPlayer.sqrMagnitude > 0.001f)
                 body.MoveRotation(Quaternion.Slerp(body.rotation, Quaternion.LookRotation(toPlayer),
-                    1f - Mathf.Exp(-8f * dt)));
+                    1f - Mathf.Exp(-TurnSpeed * dt)));
         }
 
         internal void ReceiveGrab(int senderActor)
